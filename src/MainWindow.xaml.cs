@@ -1,11 +1,11 @@
 /*
  * Converts dropped or command-line files by extension: PDFs are rendered page by page to PNG files
  * next to the source, and images and text files are printed to a one-page A4 PDF through the Print
- * to PDF printer. PDFStartAsync sends each file to its converter in order and awaits each PDF
- * before the next file. The PDF path shares its state through the MyPdf fields and MyDpi:
- * PDFtoIMGAsync sets them, SavePng and SavePng_Sub read them, and SavePng clears the document when
- * it finishes. The resolution and font controls are read when each file is converted, not when it
- * is dropped.
+ * to PDF printer. PDFStartAsync sends each file to its converter in order, one batch at a time,
+ * and awaits each PDF before the next file. The PDF path shares its state through the MyPdf fields
+ * and MyDpi: PDFtoIMGAsync sets them, SavePng and SavePng_Sub read them, and SavePng clears the
+ * document when it finishes. The resolution and font controls are read when each file is
+ * converted, not when it is dropped.
  */
 using System;
 using System.Linq;
@@ -42,6 +42,11 @@ namespace nsPdfSW
         /// of one file uses the same scale.
         /// </summary>
         double MyDpi;
+        /// <summary>
+        /// Lets one batch run at a time, so files dropped while a PDF is still converting wait
+        /// instead of overwriting the MyPdf fields and MyDpi.
+        /// </summary>
+        System.Threading.SemaphoreSlim MyBatchLock = new System.Threading.SemaphoreSlim(1, 1);
 
         // ==============================起動時
         public MainWindow()
@@ -151,36 +156,52 @@ namespace nsPdfSW
         private async Task<int> PDFStartAsync(string[] Files)
         {
             // Counts files handed to a converter, not successful conversions. PDF errors are
-            // caught and shown inside PDFtoIMGAsync and still count.
+            // caught and shown inside PDFtoIMGAsync, image and text errors below, and all count.
             int MyCount = 0;
 
-            if (Files.Length < 1)
+            if (Files is null || Files.Length < 1)
             {
                 return 0;
             }
 
-            for (int i = 0; i < Files.Length; i++)
+            await MyBatchLock.WaitAsync();
+            try
             {
-                // Matching is case-insensitive because the extension is lowercased. Files with any
-                // other extension are ignored silently.
-                string ext = Path.GetExtension(Files[i]).ToLower();
-                if (ext == ".pdf")
+                for (int i = 0; i < Files.Length; i++)
                 {
-                    // Awaited before the next file because all PDF conversions share the MyPdf
-                    // fields and MyDpi.
-                    await PDFtoIMGAsync(Files[i]);
-                    MyCount++;
+                    // Matching is case-insensitive because the extension is lowercased. Files with
+                    // any other extension are ignored silently.
+                    string ext = Path.GetExtension(Files[i]).ToLower();
+                    try
+                    {
+                        if (ext == ".pdf")
+                        {
+                            // Awaited before the next file because all PDF conversions share the
+                            // MyPdf fields and MyDpi.
+                            await PDFtoIMGAsync(Files[i]);
+                            MyCount++;
+                        }
+                        else if (ext == ".jpg" || ext == ".png" || ext == ".bmp" || ext == ".gif" || ext == ".jpeg")
+                        {
+                            IMGtoPDF(Files[i]);
+                            MyCount++;
+                        }
+                        if (ext == ".txt")
+                        {
+                            TXTtoPDF(Files[i]);
+                            MyCount++;
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        MessageBox.Show("error... \n \n" + e.ToString());
+                        MyCount++;
+                    }
                 }
-                else if (ext == ".jpg" || ext == ".png" || ext == ".bmp" || ext == ".gif" || ext == ".jpeg")
-                {
-                    IMGtoPDF(Files[i]);
-                    MyCount++;
-                }
-                if (ext == ".txt")
-                {
-                    TXTtoPDF(Files[i]);
-                    MyCount++;
-                }
+            }
+            finally
+            {
+                MyBatchLock.Release();
             }
 
             return MyCount;
@@ -344,7 +365,7 @@ namespace nsPdfSW
         // ==============================IMG　→　PDF　//
         private void IMGtoPDF(string FilePath)
         {
-            var bitmap = new Bitmap(FilePath);
+            using var bitmap = new Bitmap(FilePath);
             string outputDirectory = Directory.GetParent(FilePath).FullName;
             // Output goes into the image's own folder as the same name with .pdf. An image and a
             // text file with the same base name therefore write to the same PDF path.
@@ -352,7 +373,7 @@ namespace nsPdfSW
 
             // PrintToFile with PrintFileName makes the PDF printer write straight to that path.
             // Landscape follows the image's shape.
-            var pd = new PrintDocument
+            using var pd = new PrintDocument
             {
                 PrinterSettings = new PrinterSettings
                 {
@@ -391,14 +412,14 @@ namespace nsPdfSW
                 {
                     ResW = pd.DefaultPageSettings.PaperSize.Height;
                     ResH = (float)bitmap.Height / (float)bitmap.Width * ResW;
+                }
 
-                    // A second cap keeps the image within the short side when the first cap still
-                    // leaves the height too tall.
-                    if (ResH > pd.DefaultPageSettings.PaperSize.Width)
-                    {
-                        ResH = pd.DefaultPageSettings.PaperSize.Width;
-                        ResW = (float)bitmap.Width / (float)bitmap.Height * ResH;
-                    }
+                // A second cap keeps the image within the short side when the height is still too
+                // tall, whether or not the first cap ran.
+                if (ResH > pd.DefaultPageSettings.PaperSize.Width)
+                {
+                    ResH = pd.DefaultPageSettings.PaperSize.Width;
+                    ResW = (float)bitmap.Width / (float)bitmap.Height * ResH;
                 }
 
                 PosL = (pd.DefaultPageSettings.PaperSize.Height - ResW) / 2;
@@ -412,12 +433,12 @@ namespace nsPdfSW
                 {
                     ResH = pd.DefaultPageSettings.PaperSize.Height;
                     ResW = (float)bitmap.Width / (float)bitmap.Height * ResH;
+                }
 
-                    if (ResW > pd.DefaultPageSettings.PaperSize.Width)
-                    {
-                        ResW = pd.DefaultPageSettings.PaperSize.Width;
-                        ResH = (float)bitmap.Height / (float)bitmap.Width * ResW;
-                    }
+                if (ResW > pd.DefaultPageSettings.PaperSize.Width)
+                {
+                    ResW = pd.DefaultPageSettings.PaperSize.Width;
+                    ResH = (float)bitmap.Height / (float)bitmap.Width * ResW;
                 }
                 PosL = (pd.DefaultPageSettings.PaperSize.Width - ResW) / 2;
                 PosT = (pd.DefaultPageSettings.PaperSize.Height - ResH) / 2;
@@ -449,7 +470,7 @@ namespace nsPdfSW
             string outputDirectory = Directory.GetParent(FilePath).FullName;
             string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(FilePath) ?? "";
 
-            var pd = new PrintDocument
+            using var pd = new PrintDocument
             {
                 PrinterSettings = new PrinterSettings
                 {
@@ -481,7 +502,7 @@ namespace nsPdfSW
                 }
                 Font font = new Font(cb_FontFam.SelectedItem.ToString(), FontSize);
 
-                StringFormat format = new StringFormat();
+                using StringFormat format = new StringFormat();
 
                 if (cb_FontSize.SelectedIndex == 0)
                 {
@@ -497,12 +518,14 @@ namespace nsPdfSW
                         // wide at 100 points becomes 100 × 767 / 1534 = 50 points. The text is
                         // measured again, and the height check can shrink it further.
                         FontSize = FontSize * MaxWidth / StrSize.Width;
+                        font.Dispose();
                         font = new Font(cb_FontFam.SelectedItem.ToString(), FontSize);
                         StrSize = e.Graphics.MeasureString(content, font);
                     }
                     if (StrSize.Height > MaxHeight)
                     {
                         FontSize = FontSize * MaxHeight / StrSize.Height;
+                        font.Dispose();
                         font = new Font(cb_FontFam.SelectedItem.ToString(), FontSize);
                     }
                 }
@@ -511,9 +534,8 @@ namespace nsPdfSW
                 // width, so lines break only where the text has line breaks.
                 e.Graphics.DrawString(content, font, System.Drawing.Brushes.Black, (float)30, (float)30, format);
 
-                // The leading backslash stays in FileName, and only the file name is searched, not
-                // the folder path.
-                string FileName = FilePath.Substring(FilePath.LastIndexOf("\\"));
+                // Only the file name is searched, not the folder path.
+                string FileName = Path.GetFileName(FilePath);
                 if (FileName.IndexOf("領収") > -1 || FileName.IndexOf("請求") > -1)
                 {
                     // The stamp image must sit beside the executable. If it is missing, the PDF is
@@ -521,7 +543,7 @@ namespace nsPdfSW
                     string NewFilePath = Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]) + "\\判子.png";
                     if (File.Exists(NewFilePath))
                     {
-                        var NewBitmap = new Bitmap(NewFilePath);
+                        using var NewBitmap = new Bitmap(NewFilePath);
                         SizeF StrSize = e.Graphics.MeasureString(content, font);
                         // Places the stamp so that its right and bottom edges meet the measured
                         // text block's width and height, counted from the page origin.
@@ -529,6 +551,7 @@ namespace nsPdfSW
                     }
                 }
 
+                font.Dispose();
                 e.HasMorePages = false;
             };
 
