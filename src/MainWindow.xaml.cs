@@ -116,7 +116,7 @@ namespace nsPdfSW
             {
                 e.Effects = DragDropEffects.None;
             }
-        }//Window_DragEnter 끝
+        }//Window_DragEnter 終
 
         /// <summary>
         /// Files are converted one after another. The completion message appears only when more
@@ -130,7 +130,7 @@ namespace nsPdfSW
             {
                 MessageBox.Show(this, "完了！");
             }
-        }//Window_Drop 끝
+        }//Window_Drop 終
 
         // ================================ ファイルドロップ
 
@@ -151,7 +151,6 @@ namespace nsPdfSW
             }
         }
 
-        // ==============================処理開始　//
         // ==============================処理開始　//
         private async Task<int> PDFStartAsync(string[] Files)
         {
@@ -206,7 +205,6 @@ namespace nsPdfSW
 
             return MyCount;
         }
-        // ==============================処理開始　終
         // ==============================処理開始　終了
 
         // ==============================PDF　→　IMG　//
@@ -255,7 +253,6 @@ namespace nsPdfSW
                 }
             }
         }
-        // ==============================PDF　→　IMG　// 끝
         // ==============================PDF　→　IMG　// 終
 
         // -------------------- DPI取得
@@ -351,7 +348,7 @@ namespace nsPdfSW
                         {
                             pbe.Save(stream);
                         }
-                    }//using 끝
+                    }//using 終
                 }
                 finally
                 {
@@ -460,7 +457,6 @@ namespace nsPdfSW
             bitmap.Dispose();
             pd.Dispose();
         }
-        // ==============================IMG　→　PDF　// 끝
         // ==============================IMG　→　PDF　// 終
 
         // ==============================TXT　→　PDF　//
@@ -558,7 +554,6 @@ namespace nsPdfSW
             pd.Print();
             pd.Dispose();
         }
-        // ==============================TXT　→　PDF　// 끝
         // ==============================TXT　→　PDF　// 終
 
 
