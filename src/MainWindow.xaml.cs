@@ -226,13 +226,11 @@ namespace nsPdfSW
 
                         if (MyPdfDocument != null)
                         {
-                            uint pidx = 0;
-
                             // GetDPI reads the radio buttons on the UI thread. That is why the
                             // resolution comes from the buttons as they are when this file starts.
                             MyDpi = GetDPI();
 
-                            using(Windows.Data.Pdf.PdfPage page = MyPdfDocument.GetPage(pidx))
+                            using(Windows.Data.Pdf.PdfPage page = MyPdfDocument.GetPage(0))
                             {
                                 Windows.Data.Pdf.PdfPageRenderOptions pageRenderOptions = new Windows.Data.Pdf.PdfPageRenderOptions();
                                 double H = Math.Round(page.Size.Height * (MyDpi / 96.0), MidpointRounding.AwayFromZero);
@@ -289,7 +287,7 @@ namespace nsPdfSW
                 // Pages are rendered one at a time and awaited. An exception stops the remaining
                 // pages, but the pages already written stay on disk.
                 uint count = MyPdfDocument.PageCount;
-                for (int idx = 0; (uint)idx < count; idx++)
+                for (uint idx = 0; idx < count; idx++)
                 {
                     await SavePng_Sub(idx);
                 }
@@ -304,10 +302,10 @@ namespace nsPdfSW
             MyPdfDocument = null;
         }//SavePng ends
 
-        private async Task SavePng_Sub(int pageIndex)
+        private async Task SavePng_Sub(uint pageIndex)
         {
             System.Windows.Media.Imaging.PngBitmapEncoder pbe = new System.Windows.Media.Imaging.PngBitmapEncoder();
-            using (Windows.Data.Pdf.PdfPage page = MyPdfDocument.GetPage((uint)pageIndex))
+            using (Windows.Data.Pdf.PdfPage page = MyPdfDocument.GetPage(pageIndex))
             {
                 try
                 {
@@ -408,7 +406,7 @@ namespace nsPdfSW
                 if (ResW > pd.DefaultPageSettings.PaperSize.Height)
                 {
                     ResW = pd.DefaultPageSettings.PaperSize.Height;
-                    ResH = (float)bitmap.Height / (float)bitmap.Width * ResW;
+                    ResH = (float)bitmap.Height / bitmap.Width * ResW;
                 }
 
                 // A second cap keeps the image within the short side when the height is still too
@@ -416,7 +414,7 @@ namespace nsPdfSW
                 if (ResH > pd.DefaultPageSettings.PaperSize.Width)
                 {
                     ResH = pd.DefaultPageSettings.PaperSize.Width;
-                    ResW = (float)bitmap.Width / (float)bitmap.Height * ResH;
+                    ResW = (float)bitmap.Width / bitmap.Height * ResH;
                 }
 
                 PosL = (pd.DefaultPageSettings.PaperSize.Height - ResW) / 2;
@@ -429,13 +427,13 @@ namespace nsPdfSW
                 if (ResH > pd.DefaultPageSettings.PaperSize.Height)
                 {
                     ResH = pd.DefaultPageSettings.PaperSize.Height;
-                    ResW = (float)bitmap.Width / (float)bitmap.Height * ResH;
+                    ResW = (float)bitmap.Width / bitmap.Height * ResH;
                 }
 
                 if (ResW > pd.DefaultPageSettings.PaperSize.Width)
                 {
                     ResW = pd.DefaultPageSettings.PaperSize.Width;
-                    ResH = (float)bitmap.Height / (float)bitmap.Width * ResW;
+                    ResH = (float)bitmap.Height / bitmap.Width * ResW;
                 }
                 PosL = (pd.DefaultPageSettings.PaperSize.Width - ResW) / 2;
                 PosT = (pd.DefaultPageSettings.PaperSize.Height - ResH) / 2;
@@ -528,7 +526,7 @@ namespace nsPdfSW
 
                 // Everything is drawn on one page at (30, 30). MeasureString and DrawString get no
                 // width, so lines break only where the text has line breaks.
-                e.Graphics.DrawString(content, font, System.Drawing.Brushes.Black, (float)30, (float)30, format);
+                e.Graphics.DrawString(content, font, System.Drawing.Brushes.Black, 30, 30, format);
 
                 // Only the file name is searched, not the folder path.
                 string FileName = Path.GetFileName(FilePath);
@@ -543,7 +541,7 @@ namespace nsPdfSW
                         SizeF StrSize = e.Graphics.MeasureString(content, font);
                         // Places the stamp so that its right and bottom edges meet the measured
                         // text block's width and height, counted from the page origin.
-                        e.Graphics.DrawImage(NewBitmap, StrSize.Width - NewBitmap.Width, StrSize.Height - NewBitmap.Height, (float)NewBitmap.Width, (float)NewBitmap.Height);
+                        e.Graphics.DrawImage(NewBitmap, StrSize.Width - NewBitmap.Width, StrSize.Height - NewBitmap.Height, NewBitmap.Width, NewBitmap.Height);
                     }
                 }
 
