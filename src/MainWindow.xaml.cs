@@ -534,14 +534,14 @@ namespace nsPdfSW
                 {
                     // The stamp image must sit beside the executable. If it is missing, the PDF is
                     // produced without a stamp.
-                    string NewFilePath = Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]) + "\\判子.png";
-                    if (File.Exists(NewFilePath))
+                    string StampFilePath = Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]) + "\\判子.png";
+                    if (File.Exists(StampFilePath))
                     {
-                        using var NewBitmap = new Bitmap(NewFilePath);
+                        using var StampBitmap = new Bitmap(StampFilePath);
                         SizeF StrSize = e.Graphics.MeasureString(content, font);
                         // Places the stamp so that its right and bottom edges meet the measured
                         // text block's width and height, counted from the page origin.
-                        e.Graphics.DrawImage(NewBitmap, StrSize.Width - NewBitmap.Width, StrSize.Height - NewBitmap.Height, NewBitmap.Width, NewBitmap.Height);
+                        e.Graphics.DrawImage(StampBitmap, StrSize.Width - StampBitmap.Width, StrSize.Height - StampBitmap.Height, StampBitmap.Width, StampBitmap.Height);
                     }
                 }
 
