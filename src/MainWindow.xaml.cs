@@ -11,17 +11,11 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 
 using System.IO;
 using System.Drawing.Printing;
 using System.Drawing;
 using System.Drawing.Text;
-
-using Windows.ApplicationModel;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Storage;
-using System.Windows.Controls.Primitives;
 
 namespace nsPdfSW
 {
